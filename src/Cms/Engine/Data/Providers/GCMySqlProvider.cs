@@ -9,8 +9,6 @@ using System.Reflection;
 
 using Nolics;
 using Nolics.ORMapper;
-using Nolics.ORMapper.QueryStructure;
-using Nolics.ORMapper.Security;
 using Nolics.ORMapper.Base;
 using Nolics.ORMapper.DataProviders;
 
@@ -20,7 +18,6 @@ using Telerik.DataAccess;
 
 using Telerik.Cms.Engine;
 using Telerik.Cms.Engine.Data;
-using Telerik.Cms.Engine.Security;
 
 using NNMySQLProvider;
 
@@ -67,7 +64,7 @@ namespace Telerik.Cms.Engine.Data.Providers
     /// <summary>
     /// Wrapper for the <seealso cref="MySQLStmtBuilder" />
     /// </summary>
-    public class GCMySqlBuilder : MySQLStmtBuilder
+    public class GCMySqlBuilder : ExtendedMySQLBuilder
     {   
         #region Constructor & fields
                
