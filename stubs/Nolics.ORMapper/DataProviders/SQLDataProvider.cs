@@ -128,7 +128,7 @@ namespace Nolics.ORMapper.DataProviders
         /// </summary>
         protected void ParseResult(int from, int max, DataSet ds, IDataReader reader)
         {
-            DataTable table = new DataTable();
+            DataTable table = ds.Tables.Add();
             table.Load(reader);
             reader.Close();
             for (int i = table.Rows.Count - 1; i >= 0; i--)
@@ -138,7 +138,6 @@ namespace Nolics.ORMapper.DataProviders
                     table.Rows.RemoveAt(i);
                 }
             }
-            ds.Tables.Add(table);
         }
 
         /// <summary>

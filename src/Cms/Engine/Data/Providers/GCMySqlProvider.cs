@@ -127,7 +127,7 @@ namespace Telerik.Cms.Engine.Data.Providers
                 OdbClassManager.QueryConditionInfo condInfo = new OdbClassManager.QueryConditionInfo();
                 conditions.Add(condInfo);
                 condInfo.Condition = new QueryConditionAttribute((QueryCondition)Enum.Parse(typeof(QueryCondition), (string)queryData[string.Format("$cond_type{0}", i)], true));
-                if (i > 0 && (bool)queryData[string.Format("$cond_or{0}", i)])
+                if (i > 1 && (bool)queryData[string.Format("$cond_or{0}", i)])
                 {
                     orLevel++;
                 }
@@ -197,7 +197,7 @@ namespace Telerik.Cms.Engine.Data.Providers
                         {
                             if (next != null && next.Condition.ConditionSet == 0)
                             {
-                                EmitText(" WHERE ( ( ("); 
+                                EmitText(" WHERE ( ("); 
                                 noSuffix = false;
                             }
                             else
@@ -331,7 +331,7 @@ namespace Telerik.Cms.Engine.Data.Providers
                 OdbClassManager.QueryConditionInfo condInfo = new OdbClassManager.QueryConditionInfo();
                 conditions.Add(condInfo);
                 condInfo.Condition = new QueryConditionAttribute((QueryCondition)Enum.Parse(typeof(QueryCondition), (string)queryData[string.Format("$cond_type{0}", i)], true));
-                if (i > 0 && (bool)queryData[string.Format("$cond_or{0}", i)])
+                if (i > 1 && (bool)queryData[string.Format("$cond_or{0}", i)])
                 {
                     orLevel++;
                 }
@@ -401,7 +401,7 @@ namespace Telerik.Cms.Engine.Data.Providers
                         {
                             if (next != null && next.Condition.ConditionSet == 0)
                             {
-                                EmitText(" WHERE ( ( ("); 
+                                EmitText(" WHERE ( ("); 
                                 noSuffix = false;
                             }
                             else
@@ -746,6 +746,14 @@ namespace Telerik.Cms.Engine.Data.Providers
         
         private void SetSorting(List<OdbClassManager.QueryConditionInfo> conditions, DataRow queryData)
         {
+            //
+            //Each run of a batch starts without the aliases and the sorting of the run before
+            //
+            keyCount = 1;
+            keyFields = 0;
+            isFilterSort = false;
+            sortCol = sortField = sortDir = null;
+
             //
             //Get sorting, if sorting not found, and paging query try using the keys to sort (managed from the editor're languages picker)
             //
