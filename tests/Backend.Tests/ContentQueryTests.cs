@@ -64,36 +64,33 @@ namespace Backend.Tests
             Database.Insert("MetaData", "app", Item(item), 0, key, parent, text, null, number, null, null);
         }
 
-        private static string[] Column(DataTable table, string column)
-        {
-            return table.Rows.Cast<DataRow>().Select(r => r[column].ToString()).ToArray();
-        }
-
         private static string[] Texts(DataSet result)
         {
-            return Column(result.Tables["MetaData"], "ShortText");
+            return result.Tables["MetaData"].Rows.Cast<DataRow>().Select(r => r["ShortText"].ToString()).ToArray();
+        }
+
+        /// <summary>
+        /// A run for the authors Ann or O'Brien of the items after 2000, the latest first.
+        /// </summary>
+        private static DataTable AuthorsAfter2000()
+        {
+            return Database.Query("MetaKeyQuery", 4).Run("Year DESC", 0, 0,
+                "Equal", false, "Key", "Author",
+                "Equal", false, "ShortText", "'Ann','O'Brien'",
+                "Equal", false, "Key", "Year",
+                "Greater", false, "IntegerValue", 2000);
         }
 
         [Fact]
         public void FiltersMetaKeysWithInListsAndSortsByAKeysValue()
         {
-            DataTable query = Database.Query("MetaKeyQuery", 4).Run("Year DESC", 0, 0,
-                "Equal", false, "Key", "Author",
-                "Equal", false, "ShortText", "'Ann','O'Brien'",
-                "Equal", false, "Key", "Year",
-                "Greater", false, "IntegerValue", 2000);
-
-            Assert.Equal(new[] { "O'Brien", "Ann" }, Texts(provider.ExecQuery(Database.Batch(query))));
+            Assert.Equal(new[] { "O'Brien", "Ann" }, Texts(provider.ExecQuery(Database.Batch(AuthorsAfter2000()))));
         }
 
         [Fact]
         public void SortsEachRunOfABatchByItsOwnKey()
         {
-            DataTable query = Database.Query("MetaKeyQuery", 4).Run("Year DESC", 0, 0,
-                "Equal", false, "Key", "Author",
-                "Equal", false, "ShortText", "'Ann','O'Brien'",
-                "Equal", false, "Key", "Year",
-                "Greater", false, "IntegerValue", 2000).Run("Year DESC", 0, 0,
+            DataTable query = AuthorsAfter2000().Run("Year DESC", 0, 0,
                 "Equal", false, "Key", "Author",
                 "Equal", false, "ShortText", "'Ann','Bob'",
                 "Equal", false, "LangID", 0,
