@@ -80,11 +80,16 @@ namespace Telerik.DataAccess
                         catch(MySqlException)
                         {
                             //
-                            // If no PK where found, we should go on.
+                            // If no PK where found, we should go on; a column that can't be modified is an error.
                             //
+                            if(!change.Contains("DROP CONSTRAINT `PRIMARY`"))
+                                throw;
                          }      
                    }
                }  
+
+               if(string.IsNullOrEmpty(newChange))
+                   throw;
             }
         }
         
@@ -109,7 +114,7 @@ namespace Telerik.DataAccess
                 {
                     OdbClassManager.OdbQueryInfo queryInfo = OdbClassManager.GetQueryInfo(queriesTable.TableName, true);
 
-                    if (firstInfo == null)
+                    if (queriesTable == queries.Tables[0])
                         firstInfo = queryInfo;
                     else if (firstInfo != queryInfo)
                         firstInfo = null;

@@ -118,10 +118,13 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void WritesOneWhereClauseForOrGroups()
+        public void WritesOneWhereClauseForOrGroupsOrAKeySortAlone()
         {
             foreach (string queryClass in new[] { "MetaKeyQuery", "ChildContentQuery" })
             {
+                DataTable byYear = Database.Query(queryClass, 0).Run("Year DESC", 0, 0);
+                Assert.Equal(new object[] { 2010, 2005, 2001, 1999 }, provider.ExecQuery(Database.Batch(byYear)).Tables["MetaData"].Rows.Cast<DataRow>().Select(r => r["IntegerValue"]));
+
                 DataTable firstOr = Database.Query(queryClass, 2).Run("", 0, 0,
                     "Equal", true, "CntPrntID", Parent1,
                     "Equal", false, "ShortText", "Ann");

@@ -130,6 +130,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void GroupsTheRowsOfABatchOfOneQueryOnly()
+        {
+            DataTable again = Database.Query("BookQuery", 0).Run("", 0, 0);
+            again.Namespace = "again";
+
+            int total;
+            DataSet result = provider.ExecQuery(Database.Batch(Database.Query("BookQuery", 0).Run("", 0, 0), Database.Query("NovelQuery", 0).Run("", 0, 0), again), out total);
+            Assert.Equal(3, result.Tables.Count);
+        }
+
+        [Fact]
         public void CountsConditionSetsJoinedWithOr()
         {
             DataTable query = Database.Query("BookQuery", 3).Run("", 0, 0,

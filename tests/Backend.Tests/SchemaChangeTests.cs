@@ -1,3 +1,4 @@
+using MySql.Data.MySqlClient;
 using Telerik.DataAccess;
 using Xunit;
 
@@ -18,6 +19,9 @@ namespace Backend.Tests
             Assert.Equal("varchar(40)", Database.ColumnType("Change", "c"));
 
             provider.ExecSchemaChange("ALTER TABLE `Change` DROP CONSTRAINT `PRIMARY`");
+
+            Assert.Throws<MySqlException>(() => provider.ExecSchemaChange("ALTER TABLE `Change` ALTER COLUMN `missing` VARCHAR(40)"));
+            Assert.Throws<MySqlException>(() => provider.ExecSchemaChange("CREATE TABLE `Change` (`c` INT)"));
         }
     }
 }

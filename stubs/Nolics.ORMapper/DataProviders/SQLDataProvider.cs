@@ -100,7 +100,7 @@ namespace Nolics.ORMapper.DataProviders
                 foreach (DataTable queriesTable in queries.Tables)
                 {
                     OdbClassManager.OdbQueryInfo queryInfo = OdbClassManager.GetQueryInfo(queriesTable.TableName, true);
-                    firstInfo = firstInfo == null || firstInfo == queryInfo ? queryInfo : null;
+                    firstInfo = queriesTable == queries.Tables[0] || firstInfo == queryInfo ? queryInfo : null;
                     foreach (DataRow queryRow in queriesTable.Rows)
                     {
                         int maxElements = (int)queryRow["$maxElements"];

@@ -269,7 +269,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             {
                 if (!isFilterSort || keyFields <= 1)
                 {
-                    EmitText(" AND T");
+                    EmitText(whereOpened ? " AND T" : " WHERE T");
                     EmitText(sortIndex.ToString());
                     EmitText(".`KeyValue` = '");
                     EmitText(sortField);
@@ -457,7 +457,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             {
                 if (!isFilterSort || keyFields <= 1)
                 {
-                    EmitText(" AND T");
+                    EmitText(whereOpened ? " AND T" : " WHERE T");
                     EmitText(sortIndex.ToString());
                     EmitText(".`KeyValue` = '");
                     EmitText(sortField);
