@@ -50,7 +50,7 @@ namespace Telerik.DataAccess
         /// </summary>
         protected virtual int EmitQueryCount(Nolics.ORMapper.DataProviders.SQLBlockBuilder.StmtContext context, DataRow queryData, int maxRows, string groupName)
         {
-            int num;
+            int orLevel;
             this.NewStatement();
             Nolics.ORMapper.Base.OdbClassManager.OdbQueryInfo queryInfo = context.QueryInfo;
             List<Nolics.ORMapper.Base.OdbClassManager.QueryConditionInfo> conditions = new List<Nolics.ORMapper.Base.OdbClassManager.QueryConditionInfo>();
@@ -68,7 +68,7 @@ namespace Telerik.DataAccess
             }
             else
             {
-                num = 0;
+                orLevel = 0;
                 // Reads conditions $cond_type1, $cond_type2, ... from the row's columns until the
                 // first missing index, so a gap in numbering ends the list early.
                 for (int i = 1; queryData.Table.Columns.Contains($"$cond_type{i}"); i++)
@@ -80,9 +80,9 @@ namespace Telerik.DataAccess
                     // shifts the numbering, e.g. or-flags false,true,false give sets 0,1,1.
                     if ((i > 0) && ((bool) queryData[$"$cond_or{i}"]))
                     {
-                        num++;
+                        orLevel++;
                     }
-                    item.Condition.ConditionSet = num;
+                    item.Condition.ConditionSet = orLevel;
                     item.Condition.ConditionField = (string) queryData[$"$cond_property{i}"];
                 }
             }
@@ -91,10 +91,10 @@ namespace Telerik.DataAccess
             // Tells whether a WHERE clause already exists, so the first condition is joined with
             // AND instead of starting a new WHERE.
             bool hasWhere = this.EmitWhereLimit(maxRows);
-            // Reset to -1 as a marker that no condition has been written yet; the loop reuses num
+            // Reset to -1 as a marker that no condition has been written yet; the loop reuses orLevel
             // to track the current ConditionSet.
-            num = -1;
-            int cttpCount = 0;
+            orLevel = -1;
+            int condNum = 0;
             SQLCommandEventArgs e = null;
             if (queryData != null)
             {
@@ -102,9 +102,9 @@ namespace Telerik.DataAccess
             }
             // Conditions sharing a ConditionSet are ANDed inside one parenthesised group and
             // groups are ORed, e.g. sets 0,0,1 emit "( (a AND b ) OR ( c ) )".
-            foreach (Nolics.ORMapper.Base.OdbClassManager.QueryConditionInfo info2 in conditions)
+            foreach (Nolics.ORMapper.Base.OdbClassManager.QueryConditionInfo cond in conditions)
             {
-                if (num == -1)
+                if (orLevel == -1)
                 {
                     if (hasWhere)
                     {
@@ -115,7 +115,7 @@ namespace Telerik.DataAccess
                         this.EmitText(" WHERE ( (");
                     }
                 }
-                else if (info2.Condition.ConditionSet != num)
+                else if (cond.Condition.ConditionSet != orLevel)
                 {
                     this.EmitText(" ) OR ( ");
                 }
@@ -123,13 +123,13 @@ namespace Telerik.DataAccess
                 {
                     this.EmitText(" AND ");
                 }
-                num = info2.Condition.ConditionSet;
-                cttpCount++;
-                this.EmitCondition(info2.Condition, info2.Field, queryInfo, queryData, cttpCount);
+                orLevel = cond.Condition.ConditionSet;
+                condNum++;
+                this.EmitCondition(cond.Condition, cond.Field, queryInfo, queryData, condNum);
             }
             // Closes the groups only if at least one condition opened them, so an empty condition
             // list adds no WHERE text.
-            if (num != -1)
+            if (orLevel != -1)
             {
                 this.EmitText(" ) ) ");
             }
@@ -213,15 +213,15 @@ namespace Telerik.DataAccess
                 }
                 if (selDir != Nolics.ORMapper.DataProviders.SQLBlockBuilder.SelectDirection.Up)
                 {
-                    foreach (Nolics.ORMapper.Base.OdbClassManager.OdbClassInfo info2 in Nolics.ORMapper.Base.OdbClassManager.GetChildClassInfo(curInfo.ActualClass))
+                    foreach (Nolics.ORMapper.Base.OdbClassManager.OdbClassInfo childInfo in Nolics.ORMapper.Base.OdbClassManager.GetChildClassInfo(curInfo.ActualClass))
                     {
                         if (link != null)
                         {
-                            this.FillTablesInSelect(dbqueryInfo, curInfo, info2, tablesInSelect, null, Nolics.ORMapper.DataProviders.SQLBlockBuilder.SelectDirection.Coll);
+                            this.FillTablesInSelect(dbqueryInfo, curInfo, childInfo, tablesInSelect, null, Nolics.ORMapper.DataProviders.SQLBlockBuilder.SelectDirection.Coll);
                         }
                         else
                         {
-                            this.FillTablesInSelect(dbqueryInfo, from, info2, tablesInSelect, null, Nolics.ORMapper.DataProviders.SQLBlockBuilder.SelectDirection.Coll);
+                            this.FillTablesInSelect(dbqueryInfo, from, childInfo, tablesInSelect, null, Nolics.ORMapper.DataProviders.SQLBlockBuilder.SelectDirection.Coll);
                         }
                     }
                 }
@@ -236,13 +236,13 @@ namespace Telerik.DataAccess
         {
             foreach (Nolics.ORMapper.Base.FieldValueAttribute attribute in from.AllFields)
             {
-                LinkToAttribute attribute2 = attribute as LinkToAttribute;
-                if ((attribute2 != null) && (this.NeedSelectLink(attribute2, new Nolics.ORMapper.DataProviders.SQLBlockBuilder.StmtContext(dbqueryInfo), group) == Nolics.ORMapper.DataProviders.SQLBlockBuilder.NeedItem.True))
+                LinkToAttribute link = attribute as LinkToAttribute;
+                if ((link != null) && (this.NeedSelectLink(link, new Nolics.ORMapper.DataProviders.SQLBlockBuilder.StmtContext(dbqueryInfo), group) == Nolics.ORMapper.DataProviders.SQLBlockBuilder.NeedItem.True))
                 {
-                    Nolics.ORMapper.Base.OdbClassManager.OdbClassInfo info = Nolics.ORMapper.Base.OdbClassManager.GetClassInfo(attribute2.PropertyType, true);
-                    if (!tablesInSelect.Exists(from, info, attribute2))
+                    Nolics.ORMapper.Base.OdbClassManager.OdbClassInfo info = Nolics.ORMapper.Base.OdbClassManager.GetClassInfo(link.PropertyType, true);
+                    if (!tablesInSelect.Exists(from, info, link))
                     {
-                        this.FillTablesInSelect(dbqueryInfo, from, info, tablesInSelect, attribute2, Nolics.ORMapper.DataProviders.SQLBlockBuilder.SelectDirection.Down);
+                        this.FillTablesInSelect(dbqueryInfo, from, info, tablesInSelect, link, Nolics.ORMapper.DataProviders.SQLBlockBuilder.SelectDirection.Down);
                         this.FillRelatedTables(dbqueryInfo, info, tablesInSelect, group);
                     }
                 }
