@@ -149,7 +149,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             bool whereOpened = false;
             emitAsAlias = true;
             bool noSuffix = true;
-            string lastKeyGUID = string.Empty;
+            string lastKeyName = string.Empty;
             for (int i = 0; i < conditions.Count; i++)
             {
                 OdbClassManager.QueryConditionInfo cond = conditions[i], next, prev;
@@ -169,12 +169,12 @@ namespace Telerik.Cms.Engine.Data.Providers
                 
                     if (cond.Condition.ConditionField == "Key")
                     {
-                        if(lastKeyGUID == (string)queryData[i * 4 + 3] && prev != null && prev.Condition.ConditionSet >= 0 && next != null && next.Condition.ConditionSet >= 0)
+                        if(lastKeyName == (string)queryData[i * 4 + 3] && prev != null && prev.Condition.ConditionSet >= 0 && next != null && next.Condition.ConditionSet >= 0)
                         {
                             continue;
                         }
                         
-                        lastKeyGUID = (string)queryData[i * 4 + 3];
+                        lastKeyName = (string)queryData[i * 4 + 3];
                         
                         if (begin)
                             begin = false;
@@ -353,7 +353,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             bool whereOpened = false;
             emitAsAlias = true;
             bool noSuffix = true;
-            string lastKeyGUID = string.Empty;
+            string lastKeyName = string.Empty;
             for (int i = 0; i < conditions.Count; i++)
             {
                 OdbClassManager.QueryConditionInfo cond = conditions[i], next, prev;
@@ -373,12 +373,12 @@ namespace Telerik.Cms.Engine.Data.Providers
                 
                     if (cond.Condition.ConditionField == "Key")
                     {
-                        if(lastKeyGUID == (string)queryData[i * 4 + 3] && prev != null && prev.Condition.ConditionSet >= 0 && next != null && next.Condition.ConditionSet >= 0)
+                        if(lastKeyName == (string)queryData[i * 4 + 3] && prev != null && prev.Condition.ConditionSet >= 0 && next != null && next.Condition.ConditionSet >= 0)
                         {
                             continue;
                         }
                         
-                        lastKeyGUID = (string)queryData[i * 4 + 3];
+                        lastKeyName = (string)queryData[i * 4 + 3];
                         
                         if (begin)
                             begin = false;
@@ -652,7 +652,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             emitAsAlias = false;
             
             bool begin = true;
-            string lastKeyGUID = string.Empty;
+            string lastKeyName = string.Empty;
             for (int i = 0; i < conditions.Count; i++)
             {
                 OdbClassManager.QueryConditionInfo cond = conditions[i], next, prev;
@@ -669,12 +669,12 @@ namespace Telerik.Cms.Engine.Data.Providers
 
                 if (cond.Condition.ConditionField == "Key")
                 {
-                    if(lastKeyGUID == (string)_tempQueryData[i * 4 + 3] && prev != null && prev.Condition.ConditionSet >= 0 && next != null && next.Condition.ConditionSet >= 0)
+                    if(lastKeyName == (string)_tempQueryData[i * 4 + 3] && prev != null && prev.Condition.ConditionSet >= 0 && next != null && next.Condition.ConditionSet >= 0)
                     {
                         continue;
                     }
                     
-                    lastKeyGUID = (string)_tempQueryData[i * 4 + 3];
+                    lastKeyName = (string)_tempQueryData[i * 4 + 3];
                     
                     if (begin)
                     {
@@ -785,8 +785,8 @@ namespace Telerik.Cms.Engine.Data.Providers
                     if (cond.Condition.ConditionField == "Key")
                     {
                         keyFields++;
-                        string fieldName2 = (string)queryData["p" + (i + 1)];
-                        if (sortField == fieldName2)
+                        string keyName = (string)queryData["p" + (i + 1)];
+                        if (sortField == keyName)
                         {
                             isFilterSort = true;
                             sortIndex = keyFields;
