@@ -118,7 +118,7 @@ namespace Telerik.Cms.Engine.Data.Providers
         private IDataReader EmitGCSqlINStatementQuery(SQLBlockBuilder.StmtContext context, DataRow queryData, int maxRows, string groupName)
         {
             ////
-            ////0. Get and initialize parameters for the query
+            ////Get and initialize parameters for the query
             ////
             int orLevel = -1;
             List<OdbClassManager.QueryConditionInfo> conditions = new List<OdbClassManager.QueryConditionInfo>();
@@ -285,7 +285,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             }
 
             //
-            //7. Sorting
+            //Sorting
             //
             if (!string.IsNullOrEmpty(sortCol))
             {
@@ -308,7 +308,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             }
             
             //
-            //7. Add limits
+            //Add limits
             //
             EmitEndQuery(context, queryData, maxRows, groupName);
 
@@ -322,7 +322,7 @@ namespace Telerik.Cms.Engine.Data.Providers
         private IDataReader EmitGCQuery(SQLBlockBuilder.StmtContext context, DataRow queryData, int maxRows, string groupName)
         {
             ////
-            ////0. Get and initialize parameters for the query
+            ////Get and initialize parameters for the query
             ////
             int orLevel = -1;
             List<OdbClassManager.QueryConditionInfo> conditions = new List<OdbClassManager.QueryConditionInfo>();
@@ -473,7 +473,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             }
 
             //
-            //7. Sorting
+            //Sorting
             //
             if (!string.IsNullOrEmpty(sortCol))
             {
@@ -496,7 +496,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             }
             
             //
-            //7. Add limits
+            //Add limits
             //
             EmitEndQuery(context, queryData, maxRows, groupName);
 
@@ -516,7 +516,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             List<OdbClassManager.QueryConditionInfo> conditions = new List<OdbClassManager.QueryConditionInfo>();
 
             //
-            //0. Get parameters for query
+            //Get parameters for query
             //
             if (queryInfo.IsProcedureQuery)
             {
@@ -546,22 +546,22 @@ namespace Telerik.Cms.Engine.Data.Providers
             }
 
             //
-            //1. Begin Statement
+            //Begin Statement
             //
             EmitBeginQuery(context, queryData, maxRows, groupName);
 
             //
-            //2. Emit select
+            //Emit select
             //
             EmitSelect(context, conditions, maxRows, groupName);
 
             //
-            //3. Emit where clause
+            //Emit where clause
             //
             bool limitEmited = EmitWhereLimit(maxRows);
 
             //
-            //4. Emit conditions
+            //Emit conditions
             //
             orLevel = -1;
             int condNum = 0;
@@ -598,12 +598,12 @@ namespace Telerik.Cms.Engine.Data.Providers
 
 
             //
-            //5. Add limit on non-MySql databases
+            //Add limit on non-MySql databases
             //
             EmitCustomWhere(context, limitEmited, queryData);
 
             //
-            //6. Sorting
+            //Sorting
             //
             if (queryInfo.IsProcedureQuery)
             {
@@ -624,7 +624,7 @@ namespace Telerik.Cms.Engine.Data.Providers
             }
 
             //
-            //7. Add limits
+            //Add limits
             //
             EmitEndQuery(context, queryData, maxRows, groupName);
 
@@ -687,9 +687,6 @@ namespace Telerik.Cms.Engine.Data.Providers
                 }
             }
 
-            //
-            //6. Various
-            //
             if (!string.IsNullOrEmpty(sortField))
             {
                 if (!isFilterSort)
