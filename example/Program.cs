@@ -56,20 +56,20 @@ namespace Example
             content.Fields = new Dictionary<string, Type> { { "ShortText", typeof(string) } };
 
             provider.ExecSchemaChange("ALTER TABLE `MetaData` ALTER COLUMN `LongText` MEDIUMTEXT NULL");
-            Console.WriteLine("J1: ALTER COLUMN applied as MODIFY COLUMN");
+            Console.WriteLine("Schema change: ALTER COLUMN applied as MODIFY COLUMN");
 
             int total;
             DataSet page = provider.ExecQuery(Batch("MetaDataQuery", "KeyValue", 3, 1, "Equal", false, "Key", "Author", "Equal", false, "Application", "example"), out total);
-            Print("J2: authors 2 and 3 of " + total, page);
+            Print("Query batch: authors 2 and 3 of " + total, page);
             page = content.ExecQuery(Batch("MetaDataQuery", "KeyValue", 3, 1, "Equal", false, "Key", "Author", "Equal", false, "Application", "example"), out total);
-            Print("J6: the same on the content provider, of " + total, page);
+            Print("Query batch on the content provider: authors 2 and 3 of " + total, page);
 
-            Print("J3: authors Ann or O'Brien after 2000, by year", content.ExecQuery(Batch("MetaKeyQuery", "Year DESC", 0, 0,
+            Print("Meta keys: authors Ann or O'Brien after 2000, by year", content.ExecQuery(Batch("MetaKeyQuery", "Year DESC", 0, 0,
                 "Equal", false, "Key", "Author", "Equal", false, "ShortText", "'Ann','O'Brien'",
                 "Equal", false, "Key", "Year", "Greater", false, "IntegerValue", 2000, "Equal", false, "Application", "example")));
-            Print("J4: authors of two parents", content.ExecQuery(Batch("ChildContentQuery", "", 0, 0,
+            Print("By parent: authors of two parents", content.ExecQuery(Batch("ChildContentQuery", "", 0, 0,
                 "Equal", false, "CntPrntID", Parent1 + "," + Parent2, "Equal", false, "Key", "Author", "Equal", false, "Application", "example")));
-            Print("J5: authors Ann or Bob", content.ExecQuery(Batch("ReverseMetaQuery", "", 0, 0,
+            Print("Reverse priority: authors Ann or Bob", content.ExecQuery(Batch("ReverseMetaQuery", "", 0, 0,
                 "Equal", false, "Key", "Author", "Equal", false, "ShortText", "Ann",
                 "Equal", true, "ShortText", "Bob", "Equal", false, "Application", "example")));
         }
